@@ -21,7 +21,7 @@ public class ZSFX : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Play()
     {
-        if (m_audioSource == null || m_audioClips == null || m_audioClips.Length == 0) return;
+        if (m_audioSource == null || m_audioClips.Length == 0) return;
         m_audioSource.clip = m_audioClips[_random.Next(m_audioClips.Length)];
         m_audioSource.Play();
     }

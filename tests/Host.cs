@@ -24,6 +24,9 @@ namespace TrollReplacer.Tests
         readonly TextWriter _console = Console.Out;
         readonly StringWriter _output = new StringWriter();
 
+        /// <summary>The name of the replacement clip that the plug-in creates.</summary>
+        public const string Replaced = "custom_replacement_clip";
+
         public readonly string ConfigPath;
 
         public Host(string config, byte[] wav)

@@ -9,8 +9,6 @@ namespace TrollReplacer.Tests
     /// <summary>One test for each job of the plug-in, run through the host's stand-ins.</summary>
     public class JobTests
     {
-        const string Replaced = "custom_replacement_clip";
-
         [Fact]
         public void Start_BindsConfigAppliesAllPatchesAndLoads()
         {

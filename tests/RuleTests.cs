@@ -9,8 +9,6 @@ namespace TrollReplacer.Tests
     /// <summary>The rules that the jobs rest on: keywords, fallbacks, the scan and the decoder.</summary>
     public class RuleTests
     {
-        const string Replaced = "custom_replacement_clip";
-
         static string Assign(AudioSource source, string clip)
         {
             source.clip = Clip(clip);
