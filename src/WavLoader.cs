@@ -1,7 +1,4 @@
 using System;
-using UnityEngine;
-using BepInEx;
-using HarmonyLib;
 
 namespace TrollReplacer
 {

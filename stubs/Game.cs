@@ -1,6 +1,5 @@
 // Stand-in for the game's own types that the plug-in patches and reads (ZSFX, EffectList,
 // Character): not the game, only the fields and methods that the plug-in and the example use.
-using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
