@@ -93,7 +93,7 @@ namespace TrollReplacer
             if (frames < 1) throw new Exception("Audio enthaelt keine Samples.");
             if (frames > 50000000L) throw new Exception("Audio ist unrealistisch lang.");
 
-            float[] m = new float[frames]; // Mono-Mix: Mittelwert aller Kanaele, auf -1..1 begrenzt
+            float[] mono = new float[frames]; // Mono-Mix: Mittelwert aller Kanaele, auf -1..1 begrenzt
             float peak = 0f;
             long p = dataPos;
             for (long i = 0; i < frames; i++)
@@ -131,12 +131,12 @@ namespace TrollReplacer
                 // Only float input can exceed the range here; integer formats already map to [-1,
                 // 1).
                 if (avg > 1f) avg = 1f; else if (avg < -1f) avg = -1f;
-                m[i] = avg;
+                mono[i] = avg;
                 float a = avg < 0 ? -avg : avg;
                 if (a > peak) peak = a;
             }
 
-            return new WavData { Samples = m, SampleRate = rate, SourceChannels = ch, SourceBits = bits, Peak = peak };
+            return new WavData { Samples = mono, SampleRate = rate, SourceChannels = ch, SourceBits = bits, Peak = peak };
         }
     }
 }
