@@ -221,7 +221,7 @@ namespace TrollReplacer
 
                 MigrateOldConfig();
 
-                Log.LogInfo("[TrollReplacer] v2.1.2 startet. DLL-Ordner: " + _pluginDir);
+                Log.LogInfo("[TrollReplacer] v" + PluginVersion + " startet. DLL-Ordner: " + _pluginDir);
                 Log.LogInfo("[TrollReplacer] Suchbegriffe='" + MatchKeywords.Value +
                     "' Ausschluss='" + ExcludeKeywords.Value +
                     "' EffektPrefabs=" + ReplaceEffectPrefabs.Value +
