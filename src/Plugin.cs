@@ -429,7 +429,7 @@ namespace TrollReplacer
 
         static byte[] ReadEmbedded()
         {
-            System.Reflection.Assembly asm = typeof(Plugin).Assembly;
+            Assembly asm = typeof(Plugin).Assembly;
             // Looks up the resource named "TROLL.wav" first, then falls back to the first resource
             // ending in .wav.
             Stream s = asm.GetManifestResourceStream("TROLL.wav");
