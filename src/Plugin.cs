@@ -738,8 +738,8 @@ namespace TrollReplacer
             {
                 object cfg = arr.GetValue(i);
                 if (cfg == null) continue;
-                FieldInfo g = cfg.GetType().GetField("m_prefab", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                GameObject pr = g != null ? g.GetValue(cfg) as GameObject : null;
+                FieldInfo prefabField = cfg.GetType().GetField("m_prefab", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                GameObject pr = prefabField != null ? prefabField.GetValue(cfg) as GameObject : null;
                 if (pr == null) continue;
 
                 string pn = pr.name;
